@@ -43,7 +43,13 @@ namespace CommunicationsClients
             if (Context.EmbeddedRepository)
             {
                 Logger.Info("Running with an embedded repository");
+                Context.LocalRepositoryPath = ourContent;
             }
+
+            Logger.Info("Creating languge provider");
+            // language provider must be in effect before loading controls
+            // and before Installer reports a failure in quiet mode
+            I18N.LanguageProvider = new Language.LanguageProvider();
 
             try
             {
@@ -83,10 +89,6 @@ namespace CommunicationsClients
             {
                 try
                 {
-                    Logger.Info("Creating languge provider");
-                    // language provider must be in effect before loading controls
-                    I18N.LanguageProvider = new Language.LanguageProvider();
-
                     Logger.Info("Creating MainWindow");
                     MainWindow mainWindow = new MainWindow();
 

@@ -104,8 +104,11 @@ namespace CommunicationsClients
         internal static byte[] ReadBytes(this GZipStream stream, int size)
         {
             byte[] data = new byte[size];
-            // The return value of Read is ignored, so a short read leaves the trailing bytes zero.
-            stream.Read(data, 0, data.Length);
+            // Read may return fewer bytes than asked for, so it is called until size bytes arrived
+            // or the stream ends.
+            int read = 0, count;
+            while (read < size && (count = stream.Read(data, read, size - read)) > 0)
+                read += count;
             return data;
         }
 
