@@ -51,6 +51,13 @@ namespace CommunicationsClients
             // and before Installer reports a failure in quiet mode
             I18N.LanguageProvider = new Language.LanguageProvider();
 
+            if (Context.ShowHelp)
+            {
+                MessageBox.Show(I18N.LanguageProvider.Get(Language.Phrases.general_help), "Communications Clients", MessageBoxButton.OK, MessageBoxImage.Information);
+                Application.Current.Shutdown();
+                return;
+            }
+
             try
             {
                 // Quiet and autostart both need a repository, because no user will enter one.

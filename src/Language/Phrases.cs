@@ -10,6 +10,7 @@ namespace CommunicationsClients.Language
         error_serveroffline,
         error_systemrequirements,
         error_unknown,
+        general_help,
         general_next,
         prompt_enteraddress,
     }
