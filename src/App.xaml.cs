@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
 using System.Windows;
@@ -127,10 +128,9 @@ namespace CommunicationsClients
                     string executable = Process.GetCurrentProcess().MainModule.FileName;
                     ProcessStartInfo psi = new ProcessStartInfo(executable);
                     psi.Verb = "runas";                      // Elevate..
-                    // The args are joined with spaces, so any quotes the shell had removed are
-                    // lost. A value containing spaces is split into several tokens in the new
-                    // process.
-                    psi.Arguments = string.Join(" ", args);   // Forward arguments
+                    // The shell removed the quotes around each value, so they are put back: a
+                    // value containing spaces stays one token for Context in the new process.
+                    psi.Arguments = string.Join(" ", args.Select(arg => arg.Contains("=") ? arg.Insert(arg.IndexOf('=') + 1, "\"") + "\"" : arg));   // Forward arguments
                     Process.Start(psi);
                     Logger.Info("Restarting application as administrator");
                 }

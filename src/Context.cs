@@ -261,14 +261,16 @@ namespace CommunicationsClients
             try
             {
                 // check if its installed, and if so: use its repository
-                var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Unify\\AutoUpdate");
-                if (key != null)
+                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Unify\\AutoUpdate"))
                 {
-                    string val = key.GetValue("repository") as string;
-                    if (!string.IsNullOrEmpty(val))
+                    if (key != null)
                     {
-                        this.Repository = val;
-                        return;
+                        string val = key.GetValue("repository") as string;
+                        if (!string.IsNullOrEmpty(val))
+                        {
+                            this.Repository = val;
+                            return;
+                        }
                     }
                 }
 
@@ -312,14 +314,16 @@ namespace CommunicationsClients
         /// </summary>
         private void ResolveKnownInstallPath()
         {
-            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Unify\\AutoUpdate");
-            if (key != null)
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Unify\\AutoUpdate"))
             {
-                string val = key.GetValue("InstallPath") as string;
-                if (!string.IsNullOrEmpty(val))
+                if (key != null)
                 {
-                    InstallPath = val;
-                    return;
+                    string val = key.GetValue("InstallPath") as string;
+                    if (!string.IsNullOrEmpty(val))
+                    {
+                        InstallPath = val;
+                        return;
+                    }
                 }
             }
 
@@ -337,25 +341,27 @@ namespace CommunicationsClients
                 // Each subkey under UserData is scanned for a Products subkey. Subkeys without one
                 // are skipped.
                 foreach (var folder in subKeyFolders){
-                    var subKeyNames = uninstallKey.OpenSubKey(folder + "\\Products");
-                    if (subKeyNames == null)
-                        continue;
-                    
-                    var subKeys = subKeyNames.GetSubKeyNames();
-                    foreach (var subKey in subKeys)
+                    using (var subKeyNames = uninstallKey.OpenSubKey(folder + "\\Products"))
                     {
-                        using (Microsoft.Win32.RegistryKey sKey = subKeyNames.OpenSubKey(subKey + "\\InstallProperties"))
+                        if (subKeyNames == null)
+                            continue;
+                    
+                        var subKeys = subKeyNames.GetSubKeyNames();
+                        foreach (var subKey in subKeys)
                         {
-                            if (sKey != null)
+                            using (Microsoft.Win32.RegistryKey sKey = subKeyNames.OpenSubKey(subKey + "\\InstallProperties"))
                             {
-                                string val = sKey.GetValue("DisplayName") as string;
-                                if (string.IsNullOrEmpty(val) || !val.Equals("CommunicationsClients"))
-                                    continue;
+                                if (sKey != null)
+                                {
+                                    string val = sKey.GetValue("DisplayName") as string;
+                                    if (string.IsNullOrEmpty(val) || !val.Equals("CommunicationsClients"))
+                                        continue;
 
-                                // The first matching product wins. InstallLocation may be absent,
-                                // which leaves InstallPath null rather than empty.
-                                InstallPath = sKey.GetValue("InstallLocation") as string;
-                                return;
+                                    // The first matching product wins. InstallLocation may be
+                                    // absent, which leaves InstallPath null rather than empty.
+                                    InstallPath = sKey.GetValue("InstallLocation") as string;
+                                    return;
+                                }
                             }
                         }
                     }

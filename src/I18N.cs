@@ -91,14 +91,28 @@ namespace CommunicationsClients
 
                 // This cast assumes the target property is a DependencyProperty.
                 DependencyProperty targetProperty = (DependencyProperty)target.TargetProperty;
-                targets.Add(new Subscription() { Instance = this, Provider = serviceProvider, DependencyObject = targetControl, DependencyProperty = targetProperty });
+                var subscription = new Subscription() { Instance = this, Provider = serviceProvider, DependencyObject = targetControl, DependencyProperty = targetProperty };
+                targets.Add(subscription);
 
                 // if its an framework element, make sure we clean up after it..
                 var fe = targetControl as FrameworkElement;
-                // Only FrameworkElements are unsubscribed on Unloaded. Other targets stay in the
-                // list for the life of the process.
+                // Only FrameworkElements are unsubscribed on Unloaded, and subscribed again with
+                // the current text when loaded again. Other targets stay in the list for the life
+                // of the process.
                 if (fe != null)
+                {
                     fe.Unloaded += HandleFrameworkElementUnloaded;
+                    fe.Loaded += (sender, e) =>
+                    {
+                        lock (targets)
+                        {
+                            if (targets.Contains(subscription))
+                                return;
+                            targets.Add(subscription);
+                        }
+                        targetControl.SetValue(targetProperty, GetValueInternal());
+                    };
+                }
             }
 
             return GetValueInternal();

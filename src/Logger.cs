@@ -19,14 +19,15 @@ namespace CommunicationsClients
         internal static void Enable(string logFile)
         {
             // If the argument is an existing directory, install.log is written inside it.
-            // Otherwise it is treated as a file path and its parent directory is created.
+            // Otherwise it is treated as a file path and its parent directory is created; a bare
+            // file name lies in the working directory.
             if (!string.IsNullOrEmpty(logFile.Trim()))
             {
                 if (Directory.Exists(logFile))
                     Logger.logFile = Path.Combine(logFile, "install.log");
                 else
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(logFile));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(logFile)));
                     Logger.logFile = logFile;
                 }
             }

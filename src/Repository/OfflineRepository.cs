@@ -88,8 +88,9 @@ namespace CommunicationsClients.Repository
             Directory.CreateDirectory(dir);
 
             using (var outStream = File.Open(path, FileMode.Create))
+            using (var inStream = LoadStream())
             {
-                LoadStream().CopyTo(outStream);
+                inStream.CopyTo(outStream);
             }
         }
 

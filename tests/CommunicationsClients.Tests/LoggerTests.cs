@@ -18,6 +18,11 @@ namespace CommunicationsClients.Tests
             string log = File.ReadAllText(Path.Combine(folder, "install.log"));
             Assert.Contains("[  ] before enable", log);
             Assert.Contains("[WN] after enable", log);
+
+            // a bare file name is written in the working folder
+            Directory.SetCurrentDirectory(folder);
+            Logger.Enable("bare.log");
+            Assert.Contains("[  ] before enable", File.ReadAllText(Path.Combine(folder, "bare.log")));
         }
     }
 }

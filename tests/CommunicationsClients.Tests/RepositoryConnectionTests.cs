@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using CommunicationsClients.Repository;
@@ -47,6 +48,20 @@ namespace CommunicationsClients.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+    }
+
+    /// <summary>
+    /// A gzip stream that hands out one byte a call, as one over a network may hand out fewer
+    /// bytes than asked for.
+    /// </summary>
+    internal class OneByteGZipStream : GZipStream
+    {
+        internal OneByteGZipStream(byte[] compressed) : base(new MemoryStream(compressed), CompressionMode.Decompress) { }
+
+        public override int Read(byte[] array, int offset, int count)
+        {
+            return base.Read(array, offset, Math.Min(count, 1));
         }
     }
 
@@ -103,6 +118,16 @@ namespace CommunicationsClients.Tests
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(RepositoryServerFixture.Stubs, "AutoUpdate.dll")), File.ReadAllBytes(Path.Combine(folder, "AutoUpdate.dll")));
             Assert.Equal(File.ReadAllBytes(content), File.ReadAllBytes(Path.Combine(folder, "repository.content")));
+        }
+
+        [Fact]
+        public void LengthAndStringAreReadWholeFromShortGzipReads()
+        {
+            using (var stream = new OneByteGZipStream("\0\0\u0001\0hello".Compress()))
+            {
+                Assert.Equal(256, stream.ReadInt32());
+                Assert.Equal("hello", stream.ReadString(5));
+            }
         }
 
         [Fact]
