@@ -327,39 +327,39 @@ namespace CommunicationsClients
                 }
             }
 
-            using (var uninstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData", 
+            using (var userDataKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData", 
                 Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree))
             {
                 // check if its installed, and if so: use its install location
-                if (uninstallKey == null)
+                if (userDataKey == null)
                 {
                     InstallPath = string.Empty;
                     return;
                 }
 
-                string[] subKeyFolders = uninstallKey.GetSubKeyNames();
+                string[] subKeyFolders = userDataKey.GetSubKeyNames();
                 // Each subkey under UserData is scanned for a Products subkey. Subkeys without one
                 // are skipped.
                 foreach (var folder in subKeyFolders){
-                    using (var subKeyNames = uninstallKey.OpenSubKey(folder + "\\Products"))
+                    using (var productsKey = userDataKey.OpenSubKey(folder + "\\Products"))
                     {
-                        if (subKeyNames == null)
+                        if (productsKey == null)
                             continue;
                     
-                        var subKeys = subKeyNames.GetSubKeyNames();
+                        var subKeys = productsKey.GetSubKeyNames();
                         foreach (var subKey in subKeys)
                         {
-                            using (Microsoft.Win32.RegistryKey sKey = subKeyNames.OpenSubKey(subKey + "\\InstallProperties"))
+                            using (Microsoft.Win32.RegistryKey propertiesKey = productsKey.OpenSubKey(subKey + "\\InstallProperties"))
                             {
-                                if (sKey != null)
+                                if (propertiesKey != null)
                                 {
-                                    string val = sKey.GetValue("DisplayName") as string;
+                                    string val = propertiesKey.GetValue("DisplayName") as string;
                                     if (string.IsNullOrEmpty(val) || !val.Equals("CommunicationsClients"))
                                         continue;
 
                                     // The first matching product wins. InstallLocation may be
                                     // absent, which leaves InstallPath null rather than empty.
-                                    InstallPath = sKey.GetValue("InstallLocation") as string;
+                                    InstallPath = propertiesKey.GetValue("InstallLocation") as string;
                                     return;
                                 }
                             }
