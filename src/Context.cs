@@ -261,7 +261,7 @@ namespace CommunicationsClients
             try
             {
                 // check if its installed, and if so: use its repository
-                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Unify\\AutoUpdate"))
+                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(AppStrings.AU_REG_PATH))
                 {
                     if (key != null)
                     {
@@ -314,7 +314,7 @@ namespace CommunicationsClients
         /// </summary>
         private void ResolveKnownInstallPath()
         {
-            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Unify\\AutoUpdate"))
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(AppStrings.AU_REG_PATH))
             {
                 if (key != null)
                 {

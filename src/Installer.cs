@@ -133,7 +133,7 @@ namespace CommunicationsClients
                 // create (HKLM:\SOFTWARE) anyway
                 using (var soft = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default))
                 {
-                    using (var unify = soft.CreateSubKey("SOFTWARE\\Unify\\AutoUpdate", true))
+                    using (var unify = soft.CreateSubKey(AppStrings.AU_REG_PATH, true))
                     {
                         // An empty repository still creates the key but writes no value.
                         if (!string.IsNullOrEmpty(App.Context.Repository))
@@ -154,7 +154,7 @@ namespace CommunicationsClients
                     // create (HKLM:\SOFTWARE) anyway
                     using (var soft = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
                     {
-                        using (var unify = soft.CreateSubKey("SOFTWARE\\Unify\\AutoUpdate", true))
+                        using (var unify = soft.CreateSubKey(AppStrings.AU_REG_PATH, true))
                         {
                             if (!string.IsNullOrEmpty(App.Context.Repository))
                                 unify.SetValue("repository", App.Context.Repository);
