@@ -122,11 +122,11 @@ namespace CommunicationsClients
             byte[] buffer = new byte[8192];
             while (true)
             {
-                int red = source.Read(buffer, 0, buffer.Length);
-                if (red == 0)
+                int read = source.Read(buffer, 0, buffer.Length);
+                if (read == 0)
                     return;
 
-                target.Write(buffer, 0, red);
+                target.Write(buffer, 0, read);
             }
         }
 
