@@ -112,40 +112,40 @@ namespace CommunicationsClients.Repository
 
         internal static byte[] ReadModule(string module)
         {
-            string moduleApp = $"/modules/{module}";
+            string entry = $"/modules/{module}";
 
             // Names match case-insensitively. A missing name yields the default FILE, with offset
             // 0 and size 0.
-            var file = files.FirstOrDefault(x => x.Name.Equals(moduleApp, StringComparison.InvariantCultureIgnoreCase));
+            var file = files.FirstOrDefault(x => x.Name.Equals(entry, StringComparison.InvariantCultureIgnoreCase));
 
             return ReadFile(file);
         }
 
         internal static byte[] ReadBootstrap(string application)
         {
-            string moduleApp = $"/apps/{application}/__meta/bootstrap";
+            string entry = $"/apps/{application}/__meta/bootstrap";
 
-            var file = files.FirstOrDefault(x => x.Name.Equals(moduleApp, StringComparison.InvariantCultureIgnoreCase));
+            var file = files.FirstOrDefault(x => x.Name.Equals(entry, StringComparison.InvariantCultureIgnoreCase));
 
             return ReadFile(file);
         }
 
         internal static byte[] ReadRedist(string redist)
         {
-            string moduleApp = $"/redist/{redist}";
+            string entry = $"/redist/{redist}";
 
-            var file = files.FirstOrDefault(x => x.Name.Equals(moduleApp, StringComparison.InvariantCultureIgnoreCase));
+            var file = files.FirstOrDefault(x => x.Name.Equals(entry, StringComparison.InvariantCultureIgnoreCase));
 
             return ReadFile(file);
         }
 
-        internal static byte[] ExecuteRepositoryCommand(int arg1, string arg2)
+        internal static byte[] ExecuteRepositoryCommand(int command, string argument)
         {
             // An int outside the enum values falls through to NotImplementedException.
-            var operation = (RepositoryOperations)arg1;
+            var operation = (RepositoryOperations)command;
 
             if (operation == RepositoryOperations.DownloadRedist)
-                return ReadRedist(arg2);
+                return ReadRedist(argument);
 
             if (operation == RepositoryOperations.SaveAutoUpdateFiles)
             {
@@ -158,11 +158,11 @@ namespace CommunicationsClients.Repository
 
                     if (file.Name.StartsWith(autoappfolder, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // Relative path under arg2. For example, /apps/AutoUpdate/bin/a.dll
-                        // becomes arg2\bin\a.dll. Existing files are overwritten.
+                        // Relative path under the folder in argument. For example, /apps/AutoUpdate/bin/a.dll
+                        // becomes argument\bin\a.dll. Existing files are overwritten.
                         string outfilename = file.Name.Substring(autoappfolder.Length).Replace("/", "\\");
 
-                        outfilename = Path.Combine(arg2, outfilename);
+                        outfilename = Path.Combine(argument, outfilename);
                         Directory.CreateDirectory(Path.GetDirectoryName(outfilename));
                         File.WriteAllBytes(outfilename, ReadFile(file));
                     }
@@ -173,7 +173,7 @@ namespace CommunicationsClients.Repository
 
             if (operation == RepositoryOperations.DownloadContent)
             {
-                SaveToFile(Path.Combine(arg2, "repository.content"));
+                SaveToFile(Path.Combine(argument, "repository.content"));
                 return null;
             }
 
